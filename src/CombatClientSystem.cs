@@ -374,7 +374,7 @@ namespace Aegis.Combat
             // Fraction of the previous-to-current tick where testing begins, for example previous
             // 10, contactStart 12, frame 16 gives 0.5.
             var reference = CombatWeaponMotion.Interpolate(previousMotion, motion, (from - previous) / (frame - previous));
-            if (!reportPoses.TryReference(entity, slot, hand, timing, motion, frame, out var volumes, from, motionOverride: reference)) return;
+            if (!reportPoses.TryReference(entity, slot, hand, timing, motion, frame, out var volumes, from, previousMotion: reference)) return;
             // Cap on distinct predicted targets per swing: eight for a greatsword, one otherwise.
             int effort = CombatWeapons.IsGreatsword(weapon) ? 8 : 1;
             var targets = api.World.GetEntitiesAround(entity.Pos.XYZ, 16, 16, target => target != entity && target.Alive && target.IsInteractable && !target.ShouldDespawn && target.Pos.Dimension == entity.Pos.Dimension);

@@ -23,6 +23,12 @@ public static CombatWeaponMotion Capture(Vintagestory.API.Common.EntityPlayer en
 public readonly record struct WeaponTiming(string Animation, float Frame,
     int WindupMilliseconds, int IntervalMilliseconds);
 
+public static class CombatTiming
+{
+    /// <summary>The swing interval used until the server's settings name one.</summary>
+    public const int DefaultIntervalMilliseconds = 500;
+}
+
 public static class CombatWeapons
 {
     public const int MaximumReach = 8;

@@ -31,6 +31,18 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
     ElementBounds modelBounds = null!;
     int rows;
 
+    public GuiDialogSearch(ICoreClientAPI capi, IPlayer target, IClientNetworkChannel channel) : base(Vintagestory.API.Config.Lang.Get("aegiscombat:search-title", target.PlayerName), capi)
+    {
+        this.target = target;
+        this.channel = channel;
+        inventories = Array.ConvertAll(SearchProtocol.Inventories, name => (IInventory)target.InventoryManager.GetOwnInventory(name));
+    }
+
+    /// <summary>
+    /// Opened by the server's consent only, never by a key.
+    /// </summary>
+    public override string? ToggleKeyCombinationCode => null;
+
     public override void OnGuiOpened()
     {
         compose();
