@@ -188,6 +188,8 @@ public sealed class NetworkApi(Func<string, Channel> register)
 public sealed class Channel(Game game, string name, ClientApi client) : IClientNetworkChannel, IServerNetworkChannel
 {
     public readonly List<Type> Types = [];
+    /// <summary>Every message this side received, as read back.</summary>
+    public readonly List<object> Received = [];
     readonly Dictionary<Type, Action<GamePlayer, object>> handlers = [];
     public string ChannelName => name;
     public bool Connected => game.Server.Channels.ContainsKey(name) && client.Channels.ContainsKey(name);
@@ -217,7 +219,9 @@ public sealed class Channel(Game game, string name, ClientApi client) : IClientN
 
     void receive(int index, byte[] data, GamePlayer from)
     {
-        if (handlers.TryGetValue(Types[index], out var handler)) handler(from, Serializer.NonGeneric.Deserialize(Types[index], new MemoryStream(data)));
+        var message = Serializer.NonGeneric.Deserialize(Types[index], new MemoryStream(data));
+        Received.Add(message);
+        if (handlers.TryGetValue(Types[index], out var handler)) handler(from, message);
     }
 }
 
