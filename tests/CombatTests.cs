@@ -18,15 +18,6 @@ public class CombatTests
         return client.Shown[^1];
     }
 
-    static ClientApi attack(Game game, int wait = 800)
-    {
-        var a = game.Client("a");
-        a.Aim("b");
-        a.Attack();
-        game.Wait(wait);
-        return a;
-    }
-
     [Fact]
     public void HelloRepeatsUntilSettingsArriveThenStops()
     {
@@ -63,7 +54,7 @@ public class CombatTests
     public void SwingIsTimedByTheServerAndHitsOnce()
     {
         using var game = Play.Start();
-        var a = attack(game, 100);
+        var a = Play.Attack(game, 100);
         Assert.Single(requests(game, SwingPhase.Start));
         Assert.Empty(requests(game, SwingPhase.Contact));
         game.Wait(700);
@@ -78,7 +69,7 @@ public class CombatTests
     public void AttackDuringCooldownIsSwallowed()
     {
         using var game = Play.Start();
-        var a = attack(game, 440);
+        var a = Play.Attack(game, 440);
         a.Attack();
         game.Wait(400);
         Assert.Single(requests(game, SwingPhase.Start));
@@ -92,7 +83,7 @@ public class CombatTests
     public void SwitchingItemMidSwingCancels()
     {
         using var game = Play.Start();
-        var a = attack(game, 100);
+        var a = Play.Attack(game, 100);
         a.Select(1);
         game.Wait(700);
         Assert.Single(requests(game, SwingPhase.Cancel));
@@ -106,7 +97,7 @@ public class CombatTests
     {
         using var game = Play.Start();
         game.Give("a", "game:bag");
-        attack(game);
+        Play.Attack(game, 800);
         Assert.Empty(serverGot(game).OfType<SwingRequest>());
         Assert.Equal(19.5f, onServer(game, "b").Health);
     }
@@ -117,7 +108,7 @@ public class CombatTests
         using var game = Play.Start();
         game.Give("a", "aegiscombat:bowieknife");
         game.Give("a", "aegiscombat:bowieknife", "hotbar", 11);
-        var a = attack(game, 500);
+        var a = Play.Attack(game, 500);
         Assert.Equal(EnumHand.Left, (EnumHand)clientGot(a, "SwingResult").NextHand);
         a.Attack();
         Assert.True(a.Player.Entity.AnimManager.IsAnimationActive("knifehit-left"));
@@ -130,7 +121,7 @@ public class CombatTests
     public void OtherClientsReplayASwingOncePerSequence()
     {
         using var game = Play.Start();
-        attack(game, 100);
+        Play.Attack(game, 100);
         var b = game.Client("b");
         var seen = b.World.GetEntityById(onServer(game, "a").EntityId).AnimManager;
         Assert.True(seen.IsAnimationActive("swordhit"));
@@ -150,7 +141,7 @@ public class CombatTests
     public void ImpactSoundsOncePerTargetAndAtMostEight()
     {
         using var game = Play.Start();
-        var a = attack(game, 100);
+        var a = Play.Attack(game, 100);
         long session = clientGot(a, "CombatSettings").Session;
         var player = game.Server.World.PlayerByUid("a") as Vintagestory.API.Server.IServerPlayer;
         foreach (long target in new long[] { 50, 50, 51, 52, 53, 54, 55, 56, 57, 58 })
@@ -164,7 +155,7 @@ public class CombatTests
     public void LeavingResetsAndRejoinSaysHelloAtOnce()
     {
         using var game = Play.Start();
-        attack(game);
+        Play.Attack(game, 800);
         game.Leave(game.Client("a"));
         var a = game.Join("a", .5, 0, .5);
         game.Tick();

@@ -11,11 +11,7 @@ public class HitReportTests
     static ClientApi swingGreatsword(Game game, int wait)
     {
         game.Give("a", "aegiscombat:greatsword");
-        var a = game.Client("a");
-        a.Aim("b");
-        a.Attack();
-        game.Wait(wait);
-        return a;
+        return Play.Attack(game, wait);
     }
 
     [Fact]

@@ -20,4 +20,14 @@ static class Play
         game.Wait(200);
         return game;
     }
+
+    /// <summary>a aims at b and attacks, then time goes on.</summary>
+    public static ClientApi Attack(Game game, int wait)
+    {
+        var a = game.Client("a");
+        a.Aim("b");
+        a.Attack();
+        game.Wait(wait);
+        return a;
+    }
 }
