@@ -319,6 +319,7 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
     public readonly Dictionary<string, Action<LinkTextComponent>> LinkProtocols = [];
     readonly Dictionary<long, EntityShapeRenderer> renderers = [];
     readonly Dictionary<long, (double X, double Y, double Z)> synced = [];
+    ItemStack cursor;
 
     public ClientApi(Game game, string name, PlayerInventoryManager inventory) : this(game, new GamePlayer(name, inventory)) { }
     ClientApi(Game game, GamePlayer player) : base(game, player)
@@ -394,7 +395,7 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
         }
     }
 
-    /// <summary>One frame: animations progress, interpolation moves, held items are rendered, then renderers by stage and open dialogs.</summary>
+    /// <summary>One frame: animations progress, interpolation moves, held items are rendered, then renderers by stage, open dialogs and the cursor stack.</summary>
     internal void RenderFrame(float dt)
     {
         Render.CameraMatrixOrigin = [.. new Matrixf().RotateY(MathF.PI - Player.Entity.Pos.Yaw).Values.Select(value => (double)value)];
@@ -406,6 +407,10 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
         }
         foreach (var (renderer, stage) in Event.Renderers.OrderBy(entry => entry.Stage).ThenBy(entry => entry.Renderer.RenderOrder).ToArray()) renderer.OnRenderFrame(dt, stage);
         foreach (var dialog in Gui.OpenedGuis.ToArray()) dialog.OnRenderGUI(dt);
+        // The stack on the mouse cursor is drawn each frame; a new one is shown.
+        if (Player.InventoryManager.MouseItemSlot.Itemstack == cursor) return;
+        cursor = Player.InventoryManager.MouseItemSlot.Itemstack;
+        Show("cursor " + (cursor?.Collectible.Code.ToString() ?? "empty"));
     }
 
     /// <summary>Left click: the held item's attack; unhandled, it hits the aimed-at entity at once.</summary>
