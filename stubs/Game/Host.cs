@@ -446,7 +446,8 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
 
     public void Link(string href)
     {
-        if (LinkProtocols.TryGetValue(href.Split("://")[0], out var handler)) handler(new(href));
+        // Only a protocol:// link goes to the protocol's handler.
+        if (href.Contains("://") && LinkProtocols.TryGetValue(href.Split("://")[0], out var handler)) handler(new(href));
     }
 
     /// <summary>Turns to the other player's entity, selects it, and shows its interaction help.</summary>
