@@ -88,7 +88,7 @@ public sealed class Game : IDisposable
         if (!inventories.TryGetValue(name, out var inventory)) inventories[name] = inventory = new();
         var player = Server.AddPlayer(name, inventory, ++lastEntityId);
         player.Entity.Pos.SetPos(x, y, z).Yaw = yaw;
-        var client = new ClientApi(this, name, inventory);
+        var client = new ClientApi(this, new GamePlayer(name, inventory));
         client.StartMods(client.LoadMods());
         foreach (var other in Clients) other.Sync();
         Clients.Add(client);
@@ -321,8 +321,7 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
     readonly Dictionary<long, (double X, double Y, double Z)> synced = [];
     ItemStack cursor;
 
-    public ClientApi(Game game, string name, PlayerInventoryManager inventory) : this(game, new GamePlayer(name, inventory)) { }
-    ClientApi(Game game, GamePlayer player) : base(game, player)
+    public ClientApi(Game game, GamePlayer player) : base(game, player)
     {
         Player = player; Render = new(Show); Gui = new(this, Show);
         Input.RegisterHotKey("dropitem", "Drop one item", GlKeys.Q);
