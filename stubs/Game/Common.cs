@@ -106,7 +106,7 @@ public class GameEvents
     public readonly List<(IRenderer Renderer, EnumRenderStage Stage)> Renderers = [];
     public event Action LeaveWorld;
     public event Action<KeyEvent> KeyDown;
-    public event Action<IPlayer> PlayerJoin, PlayerLeave;
+    public event Action<IPlayer> PlayerLeave;
     long lastId;
     public long RegisterGameTickListener(Action<float> handler, int interval) { Listeners.Add((++lastId, handler, interval)); return lastId; }
     public void UnregisterGameTickListener(long id) => Listeners.RemoveAll(listener => listener.Id == id);
@@ -114,7 +114,6 @@ public class GameEvents
     public void UnregisterRenderer(IRenderer renderer, EnumRenderStage stage) => Renderers.Remove((renderer, stage));
     public void OnLeaveWorld() => LeaveWorld?.Invoke();
     public void OnKeyDown(KeyEvent args) => KeyDown?.Invoke(args);
-    public void OnPlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
     public void OnPlayerLeave(IPlayer player) => PlayerLeave?.Invoke(player);
 }
 
@@ -397,7 +396,7 @@ public interface IInventory
     event Action<int> SlotModified;
 }
 
-public class InventoryBase(string className, int count) : IInventory
+public class InventoryBase(string className) : IInventory
 {
     public readonly string ClassName = className;
     readonly List<ItemSlot> slots = [];
@@ -419,7 +418,6 @@ public class InventoryBase(string className, int count) : IInventory
     }
 
     public int GetSlotId(ItemSlot slot) => slots.IndexOf(slot);
-    public InventoryBase Init() => Resize(count);
 }
 
 public class ItemSlot(InventoryBase inventory)
@@ -438,7 +436,7 @@ public class DummySlot() : ItemSlot(null);
 public class PlayerInventoryManager
 {
     /// <summary>Hotbar slots 0 to 9 are the hotbar, 11 the off hand.</summary>
-    public readonly InventoryBase[] Inventories = [new InventoryBase("hotbar", 12).Init(), new InventoryBase("backpack", 4).Init(), new InventoryBase("character", 15).Init(), new InventoryBase("mouse", 1).Init()];
+    public readonly InventoryBase[] Inventories = [new InventoryBase("hotbar").Resize(12), new InventoryBase("backpack").Resize(4), new InventoryBase("character").Resize(15), new InventoryBase("mouse").Resize(1)];
     public int ActiveHotbarSlotNumber;
     public ItemSlot CurrentHoveredSlot;
     public InventoryBase GetOwnInventory(string className) => Array.Find(Inventories, inventory => inventory.ClassName == className);

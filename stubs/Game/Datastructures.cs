@@ -11,16 +11,13 @@ public class JsonObject(JToken token)
     public bool AsBool(bool defaultValue = false) => Exists ? token.Value<bool>() : defaultValue;
     public int AsInt(int defaultValue = 0) => Exists ? token.Value<int>() : defaultValue;
     public float AsFloat(float defaultValue = 0) => Exists ? token.Value<float>() : defaultValue;
-    public string AsString(string defaultValue = null) => Exists ? token.Value<string>() : defaultValue;
     public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => token is JArray array ? array.ToObject<T[]>() : defaultValue;
-    public T AsObject<T>() => Exists ? token.ToObject<T>() : default;
 }
 
 public class TreeAttribute
 {
     readonly Dictionary<string, object> values = [];
     public void SetInt(string key, int value) => values[key] = value;
-    public int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out var value) ? (int)value : defaultValue;
 }
 
 /// <summary>Insertion-ordered map whose keys are also reached by position.</summary>

@@ -93,7 +93,6 @@ public sealed class Game : IDisposable
         foreach (var other in Clients) other.Sync();
         Clients.Add(client);
         client.Sync();
-        Server.Event.OnPlayerJoin(player);
         return client;
     }
 
