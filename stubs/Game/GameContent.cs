@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent;
 
@@ -66,7 +67,7 @@ public class EntityShapeRenderer(Entity entity, ICoreClientAPI capi)
             .RotateY(entity.Pos.Yaw + MathF.PI / 2).Scale(entity.Properties.Client.Size, entity.Properties.Client.Size, entity.Properties.Client.Size)
             .Translate(-.5f, 0, -.5f).Mul(pose.AnimModelMatrix)
             .Translate(point.PosX / 16 + transform.Translation.X, point.PosY / 16 + transform.Translation.Y, point.PosZ / 16 + transform.Translation.Z)
-            .Rotate((float)point.RotationX * MathF.PI / 180, (float)point.RotationY * MathF.PI / 180, (float)point.RotationZ * MathF.PI / 180)
+            .Rotate((float)point.RotationX * GameMath.DEG2RAD, (float)point.RotationY * GameMath.DEG2RAD, (float)point.RotationZ * GameMath.DEG2RAD)
             .Scale(transform.ScaleXYZ.X, transform.ScaleXYZ.Y, transform.ScaleXYZ.Z);
     }
 }
