@@ -16,6 +16,6 @@ public sealed class CombatContactShape {
     // Reach must be 0 to 2 and grow 0 to 0.5; otherwise nothing is cached.
     var extension=contact?["reachExtension"].AsFloat()??0; var grow=contact?["grow"].AsFloat()??0f; if(!float.IsFinite(extension)||extension<0f||extension>2f||!float.IsFinite(grow)||grow<0f||grow>.5f) return false;
     // Reach only lengthens the far end of the longest side, with ties going to X, then Y.
-    if(box.XSize>=box.YSize && box.XSize>=box.ZSize) box.X2+=extension; else if(box.YSize>=box.ZSize) box.Y2+=extension; else box.Z2+=extension; bounds[item]=box=box.OmniGrowBy(grow); return true;
+    if(box.XSize>=box.YSize && box.XSize>=box.ZSize) box.X2+=extension; else if(box.YSize>=box.ZSize) box.Y2+=extension; else box.Z2+=extension; bounds[item]=box.OmniGrowBy(grow); return true;
   }
 }

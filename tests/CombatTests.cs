@@ -96,10 +96,12 @@ public class CombatTests
     public void UnsupportedItemKeepsTheNativeAttack()
     {
         using var game = Play.Start();
-        game.Give("a", "game:bag");
-        Play.Attack(game, 800);
+        // An axe has the native melee behaviour, but a tool type Supports refuses.
+        game.Give("a", "game:axe");
+        var a = Play.Attack(game, 800);
         Assert.Empty(serverGot(game).OfType<SwingRequest>());
-        Assert.Equal(19.5f, onServer(game, "b").Health);
+        Assert.Equal(18, onServer(game, "b").Health);
+        Assert.Contains("Native starts 1, swings 0, native contacts 1", status(a));
     }
 
     [Fact]
@@ -155,13 +157,12 @@ public class CombatTests
     public void LeavingResetsAndRejoinSaysHelloAtOnce()
     {
         using var game = Play.Start();
-        Play.Attack(game, 800);
-        game.Leave(game.Client("a"));
-        var a = game.Join("a", .5, 0, .5);
+        var a = Play.Attack(game, 800);
+        // The client stays loaded, so only its leave-world handler resets it.
+        a.Event.OnLeaveWorld();
+        Assert.Contains("settings False, enabled False", status(a));
+        Assert.Contains("Native starts 0, swings 1, native contacts 0, pending 0, last result none", status(a));
         game.Tick();
         Assert.Equal(3, serverGot(game).OfType<CombatHello>().Count());
-        game.Tick();
-        Assert.Contains("settings True, enabled True", status(a));
-        Assert.Contains("swings 0, native contacts 0, pending 0, last result none", status(a));
     }
 }

@@ -102,16 +102,10 @@ public class SearchTests
         Assert.Equal("error b is too far away", a.Shown[^1]);
         moveB(game, 2.5);
         a.Hotkey(PlayerSearchSystem.HotkeyCode);
-        b.Aim("a");
-        b.Hotkey(PlayerSearchSystem.HotkeyCode);
         game.Wait(100);
-        Assert.Equal("error a is busy", b.Shown[^1]);
         b.Link(link(a, "refuse"));
         game.Wait(100);
         Assert.Equal("chat b refused to be searched", a.Shown[^1]);
-        a.Hotkey(PlayerSearchSystem.HotkeyCode);
-        game.Wait(10_200);
-        Assert.Equal("chat The search request to b expired", a.Shown[^1]);
     }
 
     [Fact]

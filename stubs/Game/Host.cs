@@ -360,6 +360,9 @@ public sealed class ClientApi : GameApi, ICoreClientAPI
         {
             var definition = Mono.Cecil.AssemblyDefinition.ReadAssembly(mod.Location);
             definition.MainModule.Mvid = Guid.NewGuid();
+            // Its Harmony ids get the suffix too, so that one client's UnpatchAll leaves the others' patches.
+            foreach (var call in definition.MainModule.GetTypes().SelectMany(type => type.Methods).Where(method => method.HasBody).SelectMany(method => method.Body.Instructions))
+                if (call.Operand is Mono.Cecil.MethodReference { Name: ".ctor", DeclaringType.FullName: "HarmonyLib.Harmony" } && call.Previous?.Operand is string id) call.Previous.Operand = id + suffix;
             foreach (var name in definition.MainModule.AssemblyReferences.Append(definition.Name).Where(name => names.Contains(name.Name))) name.Name += suffix;
             using var stream = new MemoryStream();
             definition.Write(stream);

@@ -70,7 +70,7 @@ public class Cuboidf
     public float XSize => X2 - X1;
     public float YSize => Y2 - Y1;
     public float ZSize => Z2 - Z1;
-    public Cuboidf OmniGrowBy(float size) => new(X1 - size, Y1 - size, Z1 - size, X2 + size, Y2 + size, Z2 + size);
+    public Cuboidf OmniGrowBy(float size) { X1 -= size; Y1 -= size; Z1 -= size; X2 += size; Y2 += size; Z2 += size; return this; }
 }
 
 public enum EnumTransformFunction { LINEAR }
