@@ -101,8 +101,7 @@ public class SearchTests
         var (a, b) = (request(game), game.Client("b"));
         Assert.Equal("error b is too far away", a.Shown[^1]);
         moveB(game, 2.5);
-        a.Hotkey(PlayerSearchSystem.HotkeyCode);
-        game.Wait(100);
+        request(game);
         b.Link(link(a, "refuse"));
         game.Wait(100);
         Assert.Equal("chat b refused to be searched", a.Shown[^1]);
