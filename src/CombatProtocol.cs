@@ -53,7 +53,7 @@ public sealed class CombatSettings
     [ProtoMember(6)] public string Status { get; set; } = "";
     // Messages without the hit pause field mean a 35 millisecond pause.
     [ProtoMember(7)] public bool HitReports { get; set; }
-    [ProtoMember(8)] public int HitPauseMilliseconds { get; set; } = 35;
+    [ProtoMember(8)] [DefaultValue(35)] public int HitPauseMilliseconds { get; set; } = 35;
 }
 
 [ProtoContract]

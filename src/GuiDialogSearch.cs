@@ -78,8 +78,8 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
                 if (!grid.SlotBounds[i].PointInside(args.X, args.Y)) continue;
                 var keys = capi.Input.KeyboardKeyState;
                 var modifiers = (keys[(int)GlKeys.ShiftLeft] || keys[(int)GlKeys.ShiftRight] ? EnumModifierKey.SHIFT : EnumModifierKey.None)
-                    | (keys[(int)GlKeys.ControlLeft] ? EnumModifierKey.CTRL : EnumModifierKey.None)
-                    | (keys[(int)GlKeys.AltLeft] ? EnumModifierKey.ALT : EnumModifierKey.None);
+                    | (keys[(int)GlKeys.ControlLeft] || keys[(int)GlKeys.ControlRight] ? EnumModifierKey.CTRL : EnumModifierKey.None)
+                    | (keys[(int)GlKeys.AltLeft] || keys[(int)GlKeys.AltRight] ? EnumModifierKey.ALT : EnumModifierKey.None);
                 // GetKeyAtIndex turns a grid position into the inventory slot id, e.g. position 3
                 // of the left equipment column is character slot 11.
                 channel.SendPacket(new SearchClick { Inventory = inventory, Slot = grid.renderedSlots.GetKeyAtIndex(i), Button = args.Button, Modifiers = (int)modifiers });

@@ -40,16 +40,19 @@ public class HitReportTests
         Assert.InRange(sent.Count, 2, 4);
     }
 
-    [Fact]
-    public void HitPausesTheSwingAtMostEightyMilliseconds()
+    [Theory]
+    [InlineData(500, 1, 80 / Game.TickMilliseconds)]
+    // A zero pause from the server turns the pause off.
+    [InlineData(0, 0, 0)]
+    public void HitPausesTheSwingAtMostEightyMilliseconds(int pause, int least, int most)
     {
-        using var game = Play.Start(server => server.HitPauseMilliseconds = 500);
+        using var game = Play.Start(server => server.HitPauseMilliseconds = pause);
         var a = swingGreatsword(game, 0);
         var state = a.Player.Entity.AnimManager.GetAnimationState("swordhit");
         var frames = new List<float>();
         for (int i = 0; i < 40; i++) { game.Tick(); frames.Add(state.CurrentFrame); }
         int held = frames.Zip(frames.Skip(1)).Count(pair => pair.First == pair.Second && pair.First < 29);
-        Assert.InRange(held, 1, 80 / Game.TickMilliseconds);
+        Assert.InRange(held, least, most);
     }
 
     [Fact]
