@@ -39,7 +39,7 @@ namespace Aegis.Combat
         private ItemStack offhandWeapon;
         private string animation = "";
         private bool hooksReady, sawAnimation;
-        private long lastResult, impactSequence, nativeStarts, nativeContacts;
+        private long resultSequence, impactSequence, nativeStarts, nativeContacts;
         private readonly HashSet<long> impactTargets = new();
         private CombatDebugRenderer debug;
         private CombatHitIndicator indicator;
@@ -52,20 +52,20 @@ namespace Aegis.Combat
         private static readonly AssetLocation contactSound = new("game:sounds/player/slap");
         private long reportSequence, reportStart, freezeUntil;
         private bool reportActive, pausedSwing;
-        private Vintagestory.API.Common.RunningAnimation frozenAnimation;
+        private RunningAnimation frozenAnimation;
         private float reportFrame;
         private CombatWeaponMotion reportMotion;
         public SwingResult LastResult { get; private set; }
         /// <summary>
-        /// Protocol 13 must match the version sent in the hello.
+        /// The server's protocol must match the version sent in the hello.
         /// </summary>
-        public bool Enabled => hooksReady && settings?.Enabled == true && settings.Protocol == 13;
+        public bool Enabled => hooksReady && settings?.Enabled == true && settings.Protocol == CombatProtocol.Version;
         public override bool ShouldLoad(EnumAppSide side) { return side == EnumAppSide.Client; }
         public override void StartClientSide(ICoreClientAPI api)
         {
             this.api = api;
             active = this;
-            channel = api.Network.RegisterChannel("aegiscombat");
+            channel = api.Network.RegisterChannel(CombatProtocol.Channel);
             CombatProtocol.Register(channel);
             channel.SetMessageHandler<CombatSettings>(onSettings).SetMessageHandler<SwingResult>(onResult).SetMessageHandler<CombatDebugView>(onDebug).SetMessageHandler<SwingAnimation>(onAnimation).SetMessageHandler<SwingImpact>(onImpact).SetMessageHandler<CombatHitAck>(onHitAck).SetMessageHandler<CombatHitTaken>(hit => indicator.Hit(hit.X, hit.Z));
             debug = new CombatDebugRenderer(api);
@@ -107,7 +107,7 @@ namespace Aegis.Combat
             // one is dropped.
             if (settings?.Session != value.Session)
             {
-                clearReports(); pending = 0; clearCallbacks(); readyAt = 0; weapon = null; offhandWeapon = null; nextKnifeHand = EnumHand.Right; sequence = 0; lastResult = 0; impactSequence = 0; impactTargets.Clear(); observedSwings.Clear(); LastResult = null; debug.Clear();
+                clearReports(); pending = 0; clearCallbacks(); readyAt = 0; weapon = null; offhandWeapon = null; nextKnifeHand = EnumHand.Right; sequence = 0; resultSequence = 0; impactSequence = 0; impactTargets.Clear(); observedSwings.Clear(); LastResult = null; debug.Clear();
             }
             settings = value;
             // Required servers with hooks off, a protocol mismatch, or an interval outside 100 to
@@ -156,10 +156,10 @@ namespace Aegis.Combat
         {
             // Impacts count only for this session, for a swing sent but not yet resolved, and
             // never for a swing older than the current impact sequence.
-            if (impact.Session != settings?.Session || impact.Sequence <= lastResult || impact.Sequence > sequence || impact.Sequence < impactSequence || impact.Target <= 0) return;
+            if (impact.Session != settings?.Session || impact.Sequence <= resultSequence || impact.Sequence > sequence || impact.Sequence < impactSequence || impact.Target <= 0) return;
             if (impact.Sequence != impactSequence) { impactSequence = impact.Sequence; impactTargets.Clear(); }
             // At most eight distinct targets per swing; a repeated target is ignored.
-            if (impactTargets.Count >= 8 || !impactTargets.Add(impact.Target)) return;
+            if (impactTargets.Count >= CombatProtocol.MaximumSweepTargets || !impactTargets.Add(impact.Target)) return;
             // No sound when local prediction already played one for this target.
             if (impact.Sequence != reportSequence || !predictedTargets.ContainsKey(impact.Target)) api.World.PlaySoundAt(contactSound, api.World.Player.Entity, null, false, 16, .35f);
         }
@@ -167,8 +167,8 @@ namespace Aegis.Combat
         {
             // Results must be newer than the last one and no newer than the last swing this client
             // sent.
-            if (result.Session != settings?.Session || result.Sequence <= lastResult || result.Sequence > sequence) return;
-            lastResult = result.Sequence;
+            if (result.Session != settings?.Session || result.Sequence <= resultSequence || result.Sequence > sequence) return;
+            resultSequence = result.Sequence;
             LastResult = result;
             // A strict ordered answer is terminal; never overlay a stale
             // prediction that expires after this authoritative result.
@@ -186,16 +186,16 @@ namespace Aegis.Combat
             long now = api.World.ElapsedMilliseconds;
             // Hello repeats every 2000 ms until settings arrive; onLeave resets this so a rejoin
             // says hello at once.
-            if (settings == null && now >= nextHello) { nextHello = now + 2000; channel.SendPacket(new CombatHello { Protocol = 13, HooksReady = hooksReady }); }
+            if (settings == null && now >= nextHello) { nextHello = now + 2000; channel.SendPacket(new CombatHello { Protocol = CombatProtocol.Version, HooksReady = hooksReady }); }
             tickReports(now);
             if (pending == 0) return;
             var player = api.World.Player;
-            bool active = player.Entity.AnimManager.IsAnimationActive(animation);
-            if (active) sawAnimation = true;
+            bool running = player.Entity.AnimManager.IsAnimationActive(animation);
+            if (running) sawAnimation = true;
             // Cancels when the weapon, slot, offhand, life or enable state changed, the swing
             // expired, or the animation was seen and then stopped without reaching the contact
             // frame.
-            if (!Enabled || !player.Entity.Alive || player.InventoryManager.ActiveHotbarSlotNumber != slotNumber || player.InventoryManager.ActiveHotbarSlot.Itemstack != weapon || (offhandWeapon != null && player.Entity.LeftHandItemSlot?.Itemstack != offhandWeapon) || now > expiresAt || sawAnimation && !active) { send(SwingPhase.Cancel, pending); pending = 0; clearCallbacks(); }
+            if (!Enabled || !player.Entity.Alive || player.InventoryManager.ActiveHotbarSlotNumber != slotNumber || player.InventoryManager.ActiveHotbarSlot.Itemstack != weapon || (offhandWeapon != null && player.Entity.LeftHandItemSlot?.Itemstack != offhandWeapon) || now > expiresAt || sawAnimation && !running) { send(SwingPhase.Cancel, pending); pending = 0; clearCallbacks(); }
         }
         private long begin(ItemSlot slot, EntityAgent entity, out WeaponTiming timing)
         {
@@ -349,11 +349,11 @@ namespace Aegis.Combat
             if (!reportActive) return;
             var player = api.World.Player;
             var entity = player.Entity;
-            if (!Enabled || !entity.Alive || player.InventoryManager.ActiveHotbarSlotNumber != slotNumber || player.InventoryManager.ActiveHotbarSlot.Itemstack != this.weapon || offhandWeapon != null && entity.LeftHandItemSlot.Itemstack != offhandWeapon)
+            if (!Enabled || !entity.Alive || player.InventoryManager.ActiveHotbarSlotNumber != slotNumber || player.InventoryManager.ActiveHotbarSlot.Itemstack != weapon || offhandWeapon != null && entity.LeftHandItemSlot.Itemstack != offhandWeapon)
             { send(SwingPhase.Cancel, reportSequence); reportActive = false; return; }
             var slot = CombatWeapons.GetAttackSlot(entity, hand);
             // Expiry or a missing contact window stops reporting without sending a cancel.
-            if (now > expiresAt || slot.Itemstack?.Item is not { } weapon || !CombatWeapons.TryGetTiming(entity.RightHandItemSlot, entity, settings.MinimumIntervalMilliseconds, out var timing, hand) || !CombatWeapons.TryGetContactWindow(weapon, entity, timing, out float contactStart, out float contactEnd)) { reportActive = false; return; }
+            if (now > expiresAt || slot.Itemstack?.Item is not { } item || !CombatWeapons.TryGetTiming(entity.RightHandItemSlot, entity, settings.MinimumIntervalMilliseconds, out var timing, hand) || !CombatWeapons.TryGetContactWindow(item, entity, timing, out float contactStart, out float contactEnd)) { reportActive = false; return; }
             // Animation speed times 30 gives frames per second; at speed 1, 500 ms since
             // reportStart gives frame 15.
             float rate = entity.Properties.Client.AnimationsByMetaCode[timing.Animation].GetCurrentAnimationSpeed(1) * 30f;
@@ -376,7 +376,7 @@ namespace Aegis.Combat
             var reference = CombatWeaponMotion.Interpolate(previousMotion, motion, (from - previous) / (frame - previous));
             if (!reportPoses.TryReference(entity, slot, hand, timing, motion, frame, out var volumes, from, previousMotion: reference)) return;
             // Cap on distinct predicted targets per swing: eight for a greatsword, one otherwise.
-            int effort = CombatWeapons.IsGreatsword(weapon) ? 8 : 1;
+            int maximumTargets = CombatWeapons.IsGreatsword(item) ? CombatProtocol.MaximumSweepTargets : 1;
             var targets = api.World.GetEntitiesAround(entity.Pos.XYZ, 16, 16, target => target != entity && target.Alive && target.IsInteractable && !target.ShouldDespawn && target.Pos.Dimension == entity.Pos.Dimension);
             foreach (var volume in volumes)
             {
@@ -389,14 +389,14 @@ namespace Aegis.Combat
                     if (box == null) continue;
                     // The selection box is moved to the target's world position, using InternalY
                     // for height.
-                    var abstractTarget = new CombatBox(box.X1, box.Y1, box.Z1, box.X2, box.Y2, box.Z2).Translate(new(target.Pos.X, target.Pos.InternalY, target.Pos.Z));
-                    if (!volume.TryContact(abstractTarget, out var contact)) continue;
+                    var targetBox = new CombatBox(box.X1, box.Y1, box.Z1, box.X2, box.Y2, box.Z2).Translate(new(target.Pos.X, target.Pos.InternalY, target.Pos.Z));
+                    if (!volume.TryContact(targetBox, out var contact)) continue;
                     bool predicted = predictedTargets.TryGetValue(target.EntityId, out var existing);
                     // Accepted targets are never resent; others wait until their retry time.
                     if (existing.Accepted || now < existing.RetryAt) continue;
                     // Retries of an already predicted target do not count against the cap; only
                     // new targets do.
-                    if (!predicted && predictedTargets.Count >= effort) continue;
+                    if (!predicted && predictedTargets.Count >= maximumTargets) continue;
                     // Marked unaccepted with a 75 ms retry gate, so a target is resent at most
                     // about every 75 ms.
                     predictedTargets[target.EntityId] = (false, now + 75);

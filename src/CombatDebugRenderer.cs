@@ -109,7 +109,7 @@ public sealed class CombatDebugRenderer : IRenderer, IDisposable {
         // distance.
         if (distance <= 0 || distance > 8.001) return false;
         // A nonzero arc needs a nonzero half height.
-        if (view.Hits == null || view.Hits.Count > 8 || !double.IsFinite(view.SweepDegrees) || !double.IsFinite(view.SweepHalfHeight) || view.SweepDegrees is < 0 or > 160 || view.SweepHalfHeight is < 0 or > 1 || (view.SweepDegrees > 0 && view.SweepHalfHeight == 0)) return false;
+        if (view.Hits == null || view.Hits.Count > CombatProtocol.MaximumSweepTargets || !double.IsFinite(view.SweepDegrees) || !double.IsFinite(view.SweepHalfHeight) || view.SweepDegrees is < 0 or > 160 || view.SweepHalfHeight is < 0 or > 1 || (view.SweepDegrees > 0 && view.SweepHalfHeight == 0)) return false;
         // An empty Contact means no contact point. Otherwise it must be finite and within 128
         // blocks of Origin.
         foreach (var hit in view.Hits) if (hit == null || !Enum.IsDefined(hit.Outcome) || hit.Contact == null || hit.Contact.Length != 0 && (!point(hit.Contact) || !nearOrigin(hit.Contact, view.Origin))) return false;
