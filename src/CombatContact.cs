@@ -43,10 +43,10 @@ public static class CombatWeapons
     public static bool Supports(Vintagestory.API.Common.ItemSlot? slot)
     {
         var collectible = slot?.Itemstack?.Collectible;
-        bool goodBones = collectible is null
+        bool unknown = collectible is null
             || collectible.Code.Domain != "game"
             && !IsWarFork(collectible) && !IsGreatsword(collectible) && !IsBowieKnife(collectible);
-        if ((goodBones || GetWeaponType(collectible!) is not (
+        if ((unknown || GetWeaponType(collectible!) is not (
             Vintagestory.API.Common.EnumTool.Sword or Vintagestory.API.Common.EnumTool.Shield
             or Vintagestory.API.Common.EnumTool.Club)) && !IsBowieKnife(collectible)) return false;
         var behavior = collectible!.GetBehavior<Vintagestory.GameContent.CollectibleBehaviorAnimationAuthoritative>();

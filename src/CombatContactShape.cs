@@ -5,7 +5,7 @@ public sealed class CombatContactShape {
   /// <summary>
   /// Without autoFit, names must be non-empty with no blank entries.
   /// </summary>
-  public bool TryGet(ICoreAPI api,Item item,out Cuboidf box){ if(bounds.TryGetValue(item,out box)) return true; var contact=((CollectibleObject)item).Attributes?["aegiscombatContact"]; var names=contact?["elements"].AsArray<string>(null); var autoFit=contact?["autoFit"].AsBool()==true; if(!autoFit && (names?.Length is not > 0 || names.Any(string.IsNullOrEmpty))) return false;
+  public bool TryGet(ICoreAPI api,Item item,out Cuboidf box){ if(bounds.TryGetValue(item,out box)) return true; var contact=item.Attributes?["aegiscombatContact"]; var names=contact?["elements"].AsArray<string>(null); var autoFit=contact?["autoFit"].AsBool()==true; if(!autoFit && (names?.Length is not > 0 || names.Any(string.IsNullOrEmpty))) return false;
     if(item.Shape?.Base==null) return false; var shape=api.Assets.Get(item.Shape.Base.CopyWithPathPrefixAndAppendixOnce("shapes/",".json")).ToObject<Shape>(); shape.ResolveReferences(api.Logger,item.Code.ToString());
     if(!autoFit) foreach(var name in names!) if(shape.GetElementByName(name,StringComparison.OrdinalIgnoreCase)==null) throw new InvalidDataException("Missing melee element "+name+" in "+item.Code);
     // Each of the eight corners comes from the bits of i, sized in voxels over 16: From (0,0,0) to

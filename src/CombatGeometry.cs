@@ -82,25 +82,25 @@ public static class CombatGeometry
             return 0;
         }
 
-        int output_count = 0;
+        int outputCount = 0;
         CombatPoint previous = input[count - 1];
-        double previous_distance = previous.X * normalX + previous.Z * normalZ;
+        double previousDistance = previous.X * normalX + previous.Z * normalZ;
         for (int index = 0; index < count; index++)
         {
             CombatPoint current = input[index];
-            double current_distance = current.X * normalX + current.Z * normalZ;
-            if ((previous_distance >= 0) != (current_distance >= 0))
+            double currentDistance = current.X * normalX + current.Z * normalZ;
+            if ((previousDistance >= 0) != (currentDistance >= 0))
             {
-                output[output_count++] = previous + (current - previous) * (previous_distance / (previous_distance - current_distance));
+                output[outputCount++] = previous + (current - previous) * (previousDistance / (previousDistance - currentDistance));
             }
-            if (current_distance >= 0)
+            if (currentDistance >= 0)
             {
-                output[output_count++] = current;
+                output[outputCount++] = current;
             }
             previous = current;
-            previous_distance = current_distance;
+            previousDistance = currentDistance;
         }
-        return output_count;
+        return outputCount;
     }
 
     /// <summary>

@@ -64,8 +64,8 @@ public sealed class CombatHitIndicator : IRenderer
         // Expired entries are removed first, which keeps alpha in [0, 1]. For example, 600 ms
         // after a hit it is 0.5.
         hits.RemoveAll(hit => now - hit.Started > showMilliseconds);
-        Vec3d player = api.World.Player?.Entity?.CameraPos;
-        if (hits.Count == 0 || player == null)
+        Vec3d camera = api.World.Player?.Entity?.CameraPos;
+        if (hits.Count == 0 || camera == null)
         {
             return;
         }
@@ -73,7 +73,7 @@ public sealed class CombatHitIndicator : IRenderer
         float centerX = api.Render.FrameWidth / 2f, centerY = api.Render.FrameHeight / 2f;
         foreach ((double x, double z, long started) in hits)
         {
-            double angle = ScreenAngle(api.Render.CameraMatrixOrigin, x - player.X, z - player.Z);
+            double angle = ScreenAngle(api.Render.CameraMatrixOrigin, x - camera.X, z - camera.Z);
             // Subtracting half the size centres the marker on the ring point. The ring scales with
             // the GUI like the marker.
             float markerX = centerX + (float)Math.Sin(angle) * ringRadius * scale - size / 2;

@@ -75,11 +75,11 @@ public static class CombatTrails
       previous.Remove(agent.EntityId);
       return;
     }
-    Matrixf anim = WorldItemMatrix(__instance);
+    Matrixf world = WorldItemMatrix(__instance);
     Vec3d camera = capi.World.Player.Entity.CameraPos;
     // The item matrix is relative to the camera, so adding the camera position gives world
     // coordinates.
-    Vec3d currentFrom = anim.TransformVector(blade.From).XYZ.ToVec3d().Add(camera), currentTo = anim.TransformVector(blade.To).XYZ.ToVec3d().Add(camera);
+    Vec3d currentFrom = world.TransformVector(blade.From).XYZ.ToVec3d().Add(camera), currentTo = world.TransformVector(blade.To).XYZ.ToVec3d().Add(camera);
     // A frame lower than the stored one means the animation restarted, so only the position is
     // stored this time.
     if (previous.TryGetValue(agent.EntityId, out (float Frame, Vec3d From, Vec3d To) old) && old.Frame <= pose.CurrentFrame)
@@ -119,9 +119,9 @@ public static class CombatTrails
     {
       // Undoes the hand-FOV projection and applies the normal one, so item positions line up with
       // world space.
-      float[] revertedMatrix = renderer.capi.Render.CameraMatrixOriginf;
-      world = new Matrixf(revertedMatrix).Invert().Mul(new Matrixf(renderer.pMatrixNormalFov).Invert())
-        .Mul(renderer.pMatrixHandFov).Mul(revertedMatrix).Mul(world);
+      float[] cameraMatrix = renderer.capi.Render.CameraMatrixOriginf;
+      world = new Matrixf(cameraMatrix).Invert().Mul(new Matrixf(renderer.pMatrixNormalFov).Invert())
+        .Mul(renderer.pMatrixHandFov).Mul(cameraMatrix).Mul(world);
     }
     return world;
   }

@@ -73,11 +73,10 @@ public sealed class CombatWeaponPose
       double forwardNormal = forwardShift.X * right.X + forwardShift.Z * right.Z;
       aimOffsets[key] = offset = ((float)(entity.Properties.EyeHeight - nearPoint.Y), (float)(-(nearPoint.X * right.X + nearPoint.Z * right.Z) / forwardNormal));
     }
-    CombatWeaponMotion motionStart = first, motionFinish = motion;
     // Each radian of turn counts as 8 units of distance. A 0.1 rad yaw change with no movement
     // gives 0.8.
-    double motionDistance = Math.Sqrt((motionFinish.Position - motionStart.Position).LengthSquared) +
-      (Math.Abs(GameMath.AngleRadDistance(motionStart.Yaw, motionFinish.Yaw)) + Math.Abs(motionFinish.Pitch - motionStart.Pitch)) * 8;
+    double motionDistance = Math.Sqrt((motion.Position - first.Position).LengthSquared) +
+      (Math.Abs(GameMath.AngleRadDistance(first.Yaw, motion.Yaw)) + Math.Abs(motion.Pitch - first.Pitch)) * 8;
     // Samples are at most 1/8 frame apart and at most half the radius of motion apart. Two frames
     // give 16 steps. A motion of 0.8 with radius 0.1 also gives 16.
     int steps = Math.Max(1, Math.Max((int)Math.Ceiling((frame - start) / maximumFrameStep), (int)Math.Ceiling(motionDistance / Math.Max(.01, radius * .5))));
