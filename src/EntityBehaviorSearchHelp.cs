@@ -25,7 +25,7 @@ public sealed class EntityBehaviorSearchHelp : EntityBehavior
         IClientPlayer player, ref EnumHandling handled) =>
         system.Available && entity != player.Entity && entity.Alive ? ObjectCacheUtil.GetOrCreate(world.Api,
             "aegiscombatSearchHelp", () => new[] { new WorldInteraction { ActionLangCode =
-                "aegiscombat:search-player", HotKeyCode = "aegiscombat-search",
+                "aegiscombat:search-player", HotKeyCode = PlayerSearchSystem.HotkeyCode,
                 MouseButton = EnumMouseButton.None } }) : null;
 
     public override string PropertyName() => "aegiscombatsearch";

@@ -109,7 +109,7 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
         capi.Render.RenderEntityToGui(deltaTime, target.Entity, modelBounds.renderX + pad - GuiElement.scaled(41), modelBounds.renderY + pad - GuiElement.scaled(30), GuiElement.scaled(250), modelYaw, (float)GuiElement.scaled(135), -1);
         capi.Render.GlPopMatrix();
         // Restores the default light after the pop so later GUI rendering is unaffected.
-        capi.Render.CurrentActiveShader.Uniform("lightPosition", 0.7071068f, -0.7071068f, 0f);
+        capi.Render.CurrentActiveShader.Uniform("lightPosition", lightPos.X, lightPos.Y, lightPos.Z);
     }
 
     /// <summary>
@@ -123,25 +123,25 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
         var hands = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 1, 1).FixedGrow(0, slot);
         var head = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot + 102, 1, 1).FixedGrow(0, slot);
         var torso = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot + 204, 1, 1).FixedGrow(0, slot);
-        var equipmentOne = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 1, 6).FixedGrow(0, slot).FixedRightOf(hands, 10);
+        var leftEquipment = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 1, 6).FixedGrow(0, slot).FixedRightOf(hands, 10);
         // The model height is taken from the equipment column before the 6-unit trim below; moving
         // the trim above this line shrinks the model area.
-        modelBounds = ElementBounds.Fixed(0, 22 + slot, 190, equipmentOne.fixedHeight - 2 * slot - 4).FixedRightOf(equipmentOne, 10);
-        var equipmentTwo = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 1, 6).FixedGrow(0, slot).FixedRightOf(modelBounds, 10);
-        equipmentOne.fixedHeight -= 6;
-        equipmentTwo.fixedHeight -= 6;
-        var other = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 4, 1).FixedRightOf(equipmentTwo, 20);
+        modelBounds = ElementBounds.Fixed(0, 22 + slot, 190, leftEquipment.fixedHeight - 2 * slot - 4).FixedRightOf(leftEquipment, 10);
+        var rightEquipment = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 1, 6).FixedGrow(0, slot).FixedRightOf(modelBounds, 10);
+        leftEquipment.fixedHeight -= 6;
+        rightEquipment.fixedHeight -= 6;
+        var bags = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 20 + slot, 4, 1).FixedRightOf(rightEquipment, 20);
         // Fixed four-row viewport; the taller content grid scrolls inside it.
-        var backpackOne = ElementStdBounds.SlotGrid(EnumDialogArea.None, slot, slot, 6, 4).FixedGrow(2 * slot, 2 * slot);
-        var backpackTwo = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 6, rows);
-        var scrollClip = backpackOne.ForkBoundingParent(3, 3, 3, 3).FixedUnder(other, 10).FixedRightOf(equipmentTwo, 20);
-        var clip = backpackOne.CopyOffsetedSibling();
+        var backpackView = ElementStdBounds.SlotGrid(EnumDialogArea.None, slot, slot, 6, visibleRows).FixedGrow(2 * slot, 2 * slot);
+        var backpackContents = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 6, rows);
+        var scrollClip = backpackView.ForkBoundingParent(3, 3, 3, 3).FixedUnder(bags, 10).FixedRightOf(rightEquipment, 20);
+        var clip = backpackView.CopyOffsetedSibling();
         clip.fixedHeight -= 3;
         var scrollbar = ElementStdBounds.VerticalScrollbar(scrollClip);
         scrollbar.fixedOffsetX -= 2;
         scrollbar.fixedWidth = 15;
-        var hotbar = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 10, 1).FixedUnder(equipmentOne, 15);
-        var cursor = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 1, 1).FixedUnder(equipmentOne, 15).FixedRightOf(hotbar, 20);
+        var hotbar = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 10, 1).FixedUnder(leftEquipment, 15);
+        var cursor = ElementStdBounds.SlotGrid(EnumDialogArea.None, 0, 0, 1, 1).FixedUnder(leftEquipment, 15).FixedRightOf(hotbar, 20);
         // Slot ids are listed in display order, and the array index becomes the "slots" + i key
         // and the order of entries in grids.
         var layouts = new[]
@@ -149,9 +149,9 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
             (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 12 }, bounds: hands),
             (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 13 }, bounds: head),
             (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 14 }, bounds: torso),
-            (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 0, 1, 2, 11, 3, 4 }, bounds: equipmentOne),
-            (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 6, 7, 8, 10, 5, 9 }, bounds: equipmentTwo),
-            (inventory: SearchProtocol.Backpack, columns: 4, slots: new[] { 0, 1, 2, 3 }, bounds: other),
+            (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 0, 1, 2, 11, 3, 4 }, bounds: leftEquipment),
+            (inventory: SearchProtocol.Character, columns: 1, slots: new[] { 6, 7, 8, 10, 5, 9 }, bounds: rightEquipment),
+            (inventory: SearchProtocol.Backpack, columns: 4, slots: new[] { 0, 1, 2, 3 }, bounds: bags),
             (inventory: SearchProtocol.Hotbar, columns: 10, slots: new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }, bounds: hotbar),
             (inventory: SearchProtocol.Hotbar, columns: 1, slots: new[] { 11 }, bounds: cursor),
         };
@@ -173,13 +173,13 @@ public sealed partial class GuiDialogSearch : GuiDialogGeneric
             .AddVerticalScrollbar(onScroll, scrollbar, "scrollbar")
             .AddInset(scrollClip, 3, 0.85f)
             .BeginClip(clip)
-            .AddItemSlotGridExcl(inventories[SearchProtocol.Backpack], action, 6, new[] { 0, 1, 2, 3 }, backpackTwo, "contents")
+            .AddItemSlotGridExcl(inventories[SearchProtocol.Backpack], action, 6, new[] { 0, 1, 2, 3 }, backpackContents, "contents")
             .EndClip()
             .EndChildElements()
             .Compose();
         // Visible height versus full content height; slot padding is added so the last row can
         // scroll fully into view.
-        SingleComposer.GetScrollbar("scrollbar").SetHeights((float)backpackOne.fixedHeight, (float)(backpackTwo.fixedHeight + slot));
+        SingleComposer.GetScrollbar("scrollbar").SetHeights((float)backpackView.fixedHeight, (float)(backpackContents.fixedHeight + slot));
         // Cleared because compose runs again on recompose, which would otherwise leave stale grids
         // from the old composer.
         grids.Clear();

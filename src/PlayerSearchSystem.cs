@@ -23,9 +23,8 @@ public sealed class PlayerSearchSystem : ModSystem
     public override void StartClientSide(ICoreClientAPI api)
     {
         this.api = api;
-        // Same name as SearchProtocol.Channel; both sides register message types through
-        // SearchProtocol.Register so the order matches.
-        channel = api.Network.RegisterChannel("aegiscombatsearch");
+        // Both sides register message types through SearchProtocol.Register so the order matches.
+        channel = api.Network.RegisterChannel(SearchProtocol.Channel);
         SearchProtocol.Register(channel);
         channel.SetMessageHandler<SearchPrompt>(onPrompt).SetMessageHandler<SearchNotify>(onNotify).SetMessageHandler<SearchOpen>(onOpen).SetMessageHandler<SearchClose>(onClose);
         api.RegisterEntityBehaviorClass("aegiscombatsearch", typeof(EntityBehaviorSearchHelp));
@@ -58,9 +57,9 @@ public sealed class PlayerSearchSystem : ModSystem
     {
         // Lang key comes from the lowercased enum name, e.g. TooFar gives
         // "aegiscombat:search-toofar".
-        var whisper = Lang.Get("aegiscombat:search-" + notify.Notice.ToString().ToLowerInvariant(), notify.Name);
-        if (notify.Notice is SearchNotice.Busy or SearchNotice.TooFar or SearchNotice.Unavailable or SearchNotice.Interrupted) api.TriggerIngameError(this, HotkeyCode, whisper);
-        else api.ShowChatMessage(whisper);
+        var notice = Lang.Get("aegiscombat:search-" + notify.Notice.ToString().ToLowerInvariant(), notify.Name);
+        if (notify.Notice is SearchNotice.Busy or SearchNotice.TooFar or SearchNotice.Unavailable or SearchNotice.Interrupted) api.TriggerIngameError(this, HotkeyCode, notice);
+        else api.ShowChatMessage(notice);
     }
 
     void onOpen(SearchOpen open)
